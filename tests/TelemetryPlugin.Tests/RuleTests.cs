@@ -140,22 +140,6 @@ namespace NordaDex.TelemetryPlugin.Tests
 
     public class LapTrackerTests
     {
-        private static GameData Frame(int completedLaps, double fuel, double speed, string track = "Spa")
-        {
-            return new GameData
-            {
-                GameName = "AC",
-                GameRunning = true,
-                NewData = new StatusDataBase
-                {
-                    TrackName = track, CarId = "gt3", CarModel = "GT3 Car", SessionTypeName = "Practice",
-                    PlayerName = "Ana", CompletedLaps = completedLaps, Fuel = fuel, SpeedKmh = speed,
-                    LastLapTime = TimeSpan.FromSeconds(90.5), Sector2LastLapTime = TimeSpan.FromSeconds(30),
-                    IsLapValid = true,
-                },
-            };
-        }
-
         [Fact]
         public void SessionStartsOnceThenALapCarriesItsFuelAndSpeedFigures()
         {
@@ -166,11 +150,11 @@ namespace NordaDex.TelemetryPlugin.Tests
             tracker.SessionStarted += s => { started = s; starts++; };
             tracker.LapCompleted += l => lap = l;
 
-            tracker.Update(Frame(2, 50, 300));   // first tick: seeds the session, not a sample
-            tracker.Update(Frame(2, 49, 100));
-            tracker.Update(Frame(2, 48, 200));
+            tracker.Update(PluginHarness.Frame(2, 50, 300));   // first tick: seeds the session, not a sample
+            tracker.Update(PluginHarness.Frame(2, 49, 100));
+            tracker.Update(PluginHarness.Frame(2, 48, 200));
             Assert.Null(lap);
-            tracker.Update(Frame(3, 47.5, 150));
+            tracker.Update(PluginHarness.Frame(3, 47.5, 150));
 
             Assert.Equal(1, starts);
             Assert.Equal("Spa", started.Track);
@@ -195,9 +179,9 @@ namespace NordaDex.TelemetryPlugin.Tests
             tracker.SessionStarted += started.Add;
             tracker.SessionEnded += ended.Add;
 
-            tracker.Update(Frame(0, 50, 0));
-            tracker.Update(Frame(1, 48, 100));
-            tracker.Update(Frame(0, 50, 0, track: "Monza"));
+            tracker.Update(PluginHarness.Frame(0, 50, 0));
+            tracker.Update(PluginHarness.Frame(1, 48, 100));
+            tracker.Update(PluginHarness.Frame(0, 50, 0, track: "Monza"));
             Assert.Equal("session_change", ended[0].Reason);
             Assert.Equal(started[0].SessionId, ended[0].SessionId);
             Assert.Equal(1, ended[0].CompletedLaps);
@@ -209,7 +193,7 @@ namespace NordaDex.TelemetryPlugin.Tests
             tracker.EndCurrentSession("plugin_shutdown");
             Assert.Equal(2, ended.Count);
 
-            tracker.Update(Frame(0, 50, 0));
+            tracker.Update(PluginHarness.Frame(0, 50, 0));
             tracker.EndCurrentSession("plugin_shutdown");
             tracker.EndCurrentSession("plugin_shutdown");
             Assert.Equal(3, ended.Count);

@@ -21,7 +21,7 @@ namespace NordaDex.SimHubPlugin.Services
     /// </summary>
     public class NordaDexClient : IDisposable
     {
-        private const string BaseUrl = "https://api.laptime-service.example";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("NORDADEX_API_URL")?.TrimEnd('/') ?? "https://api.laptime-service.example";
 
         private readonly HttpClient _http;
         private readonly string _simHubVersion;
