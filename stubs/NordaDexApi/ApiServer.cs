@@ -67,7 +67,7 @@ namespace NordaDex.Stubs.Api
                 try { Handle(context); }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("error: " + ex);
+                    Console.WriteLine("error: " + ex.Message);
                     try { Reply(context, 500, new JObject { ["error"] = ex.Message }); }
                     catch (Exception) { } // the response was already closed
                 }

@@ -82,18 +82,25 @@ namespace SimHub.Plugins
 
     public static class PluginExtensions
     {
+        private static readonly object SettingsFilesLock = new object();
+
         /// <summary>The plug-in's settings from PluginsData/Common under the current directory, or the default when none are saved.</summary>
         public static T ReadCommonSettings<T>(this IPlugin plugin, string settingsName, Func<T> makeDefault)
         {
             var path = CommonSettingsPath(plugin, settingsName);
-            return File.Exists(path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) : makeDefault();
+            lock (SettingsFilesLock)
+                return File.Exists(path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) : makeDefault();
         }
 
+        /// <summary>Plug-ins save from their own threads too: one save or read at a time.</summary>
         public static void SaveCommonSettings<T>(this IPlugin plugin, string settingsName, T settings)
         {
             var path = CommonSettingsPath(plugin, settingsName);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, JsonConvert.SerializeObject(settings, Formatting.Indented));
+            lock (SettingsFilesLock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, JsonConvert.SerializeObject(settings, Formatting.Indented));
+            }
         }
 
         public static void AttachDelegate<T>(this IPlugin plugin, string propertyName, Func<T> valueProvider) =>

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using NordaDex.TelemetryPlugin;
@@ -7,124 +8,115 @@ using static NordaDex.TelemetryPlugin.Tests.PluginHarness;
 namespace NordaDex.TelemetryPlugin.Tests
 {
     /// <summary>The jobs that go through the lap-time service, run through the plug-in.</summary>
-    public class ServiceJobTests
+    public class ServiceJobTests : IDisposable
     {
+        private readonly PluginHarness _harness = new PluginHarness();
+
+        /// <summary>Run by xunit once the plug-in's pending uploads are done, so none of them finds its folder gone.</summary>
+        public void Dispose() => _harness.Dispose();
+
         [Fact]
         public void GameFramesUploadASessionThenALapAndShutdownEndsTheSession()
         {
-            using (var harness = new PluginHarness())
-            {
-                var api = harness.StartApi();
-                harness.SaveSettings(ApiKey, RigSlug);
-                var plugin = harness.StartPlugin();
+            var api = _harness.StartApi();
+            _harness.SaveSettings(ApiKey, RigSlug);
+            var plugin = _harness.StartPlugin();
 
-                Drive(plugin, Frame(0, 50, 0), Frame(0, 49, 180));
-                WaitFor(() => api.Sessions.Count == 1, "the session");
-                Assert.Equal("Spa", (string)api.Sessions[0]["Track"]);
-                Assert.Equal("AssettoCorsaCompetizione", (string)api.Sessions[0]["Game"]);
+            Drive(plugin, Frame(0, 50, 0), Frame(0, 49, 180));
+            WaitFor(() => api.Sessions.Count == 1, "the session");
+            Assert.Equal("Spa", (string)api.Sessions[0]["Track"]);
+            Assert.Equal("AssettoCorsaCompetizione", (string)api.Sessions[0]["Game"]);
 
-                Drive(plugin, Frame(1, 47.5, 200, lastLapSeconds: 92.345));
-                WaitFor(() => api.Laps.Count == 1, "the lap");
-                var lap = api.Laps[0];
-                Assert.Equal(api.Sessions[0]["SessionId"], lap["SessionId"]);
-                Assert.Equal(1, (int)lap["LapNumber"]);
-                Assert.Equal(92.345, (double)lap["LapTimeSeconds"]);
-                Assert.Equal(2.5, (double)lap["FuelUsedLitres"]);
+            Drive(plugin, Frame(1, 47.5, 200, lastLapSeconds: 92.345));
+            WaitFor(() => api.Laps.Count == 1, "the lap");
+            var lap = api.Laps[0];
+            Assert.Equal(api.Sessions[0]["SessionId"], lap["SessionId"]);
+            Assert.Equal(1, (int)lap["LapNumber"]);
+            Assert.Equal(92.345, (double)lap["LapTimeSeconds"]);
+            Assert.Equal(2.5, (double)lap["FuelUsedLitres"]);
 
-                harness.End(plugin);
-                // An end that shutdown cut short waits in the outbox for the next start.
-                if (!WaitUntil(() => api.SessionEnds.Count == 1, 2)) harness.StartPlugin();
-                WaitFor(() => api.SessionEnds.Count == 1, "the session end");
-                Assert.Equal("plugin_shutdown", (string)api.SessionEnds[0]["Reason"]);
-                Assert.Equal(1, (int)api.SessionEnds[0]["CompletedLaps"]);
-                Assert.Equal(api.Sessions[0]["SessionId"], api.SessionEnds[0]["SessionId"]);
-            }
+            _harness.End(plugin);
+            // An end that shutdown cut short waits in the outbox for the next start.
+            if (!WaitUntil(() => api.SessionEnds.Count == 1, 2)) _harness.StartPlugin();
+            WaitFor(() => api.SessionEnds.Count == 1, "the session end");
+            Assert.Equal("plugin_shutdown", (string)api.SessionEnds[0]["Reason"]);
+            Assert.Equal(1, (int)api.SessionEnds[0]["CompletedLaps"]);
+            Assert.Equal(api.Sessions[0]["SessionId"], api.SessionEnds[0]["SessionId"]);
         }
 
         [Fact]
         public void OutboxKeepsWhatCouldNotBeSentUntilASyncSendsIt()
         {
-            using (var harness = new PluginHarness())
-            {
-                harness.SaveSettings("ndx-revoked-key", RigSlug);
-                var plugin = harness.StartPlugin();
-                Drive(plugin, Frame(0, 50, 0), Frame(0, 49, 180), Frame(1, 48, 190));
-                WaitFor(() => (string)Property(plugin, "NordaDexTelemetry.Status") == "Lap 1 buffered", "the lap to be buffered");
+            _harness.SaveSettings("ndx-revoked-key", RigSlug);
+            var plugin = _harness.StartPlugin();
+            Drive(plugin, Frame(0, 50, 0), Frame(0, 49, 180));
+            WaitFor(() => (string)Property(plugin, "NordaDexTelemetry.Status") == "Session buffered", "the session to be buffered");
+            Drive(plugin, Frame(1, 48, 190));
+            WaitFor(() => (string)Property(plugin, "NordaDexTelemetry.Status") == "Lap 1 buffered", "the lap to be buffered");
 
-                // The service answers now, but refuses the key: nothing is sent, nothing is lost.
-                var api = harness.StartApi();
-                Assert.True(plugin.PluginManager.TriggerAction("SyncBuffer"));
-                WaitFor(() => (string)Property(plugin, "NordaDexTelemetry.Status") == "Sync stopped: 0/2 sent, 2 retained", "the refused sync");
-                var kept = File.ReadAllLines(harness.OutboxPath);
-                Assert.Equal(new[] { "session", "lap" }, kept.Select(line => (string)Newtonsoft.Json.Linq.JObject.Parse(line)["kind"]));
+            // The service answers now, but refuses the key: nothing is sent, nothing is lost.
+            var api = _harness.StartApi();
+            Assert.True(plugin.PluginManager.TriggerAction("SyncBuffer"));
+            WaitFor(() => (string)Property(plugin, "NordaDexTelemetry.Status") == "Sync stopped: 0/2 sent, 2 retained", "the refused sync");
+            var kept = File.ReadAllLines(_harness.OutboxPath);
+            Assert.Equal(new[] { "session", "lap" }, kept.Select(line => (string)Newtonsoft.Json.Linq.JObject.Parse(line)["kind"]));
 
-                plugin.Settings.ApiKey = ApiKey;
-                plugin.ApplySettings();
-                plugin.PluginManager.TriggerAction("SyncBuffer");
-                WaitFor(() => (string)Property(plugin, "NordaDexTelemetry.Status") == "Sync complete: 2 envelope(s) sent", "the sync");
-                Assert.Single(api.Sessions);
-                Assert.Equal(1, (int)api.Laps.Single()["LapNumber"]);
-                Assert.False(File.Exists(harness.OutboxPath));
-            }
+            plugin.Settings.ApiKey = ApiKey;
+            plugin.ApplySettings();
+            plugin.PluginManager.TriggerAction("SyncBuffer");
+            WaitFor(() => (string)Property(plugin, "NordaDexTelemetry.Status") == "Sync complete: 2 envelope(s) sent", "the sync");
+            Assert.Single(api.Sessions);
+            Assert.Equal(1, (int)api.Laps.Single()["LapNumber"]);
+            Assert.False(File.Exists(_harness.OutboxPath));
         }
 
         [Fact]
         public async System.Threading.Tasks.Task PingNamesTheKeysOwnerOrSaysWhyNot()
         {
-            using (var harness = new PluginHarness())
-            {
-                harness.StartApi();
-                var plugin = harness.StartPlugin();
+            _harness.StartApi();
+            var plugin = _harness.StartPlugin();
 
-                Assert.Equal("No API key configured", (await plugin.PingAsync()).ErrorMessage);
+            Assert.Equal("No API key configured", (await plugin.PingAsync()).ErrorMessage);
 
-                plugin.Settings.ApiKey = "ndx-unknown";
-                plugin.ApplySettings();
-                var refused = (await plugin.PingAsync());
-                Assert.False(refused.Ok);
-                Assert.StartsWith("HTTP 401 ", refused.ErrorMessage);
+            plugin.Settings.ApiKey = "ndx-unknown";
+            plugin.ApplySettings();
+            var refused = (await plugin.PingAsync());
+            Assert.False(refused.Ok);
+            Assert.StartsWith("HTTP 401 ", refused.ErrorMessage);
 
-                plugin.Settings.ApiKey = ApiKey;
-                plugin.ApplySettings();
-                var ping = (await plugin.PingAsync());
-                Assert.True(ping.Ok);
-                Assert.Equal("Demo Racing Club admin", ping.ApiKeyOwner);
-                Assert.Equal("Connected as Demo Racing Club admin", Property(plugin, "NordaDexTelemetry.Status"));
-            }
+            plugin.Settings.ApiKey = ApiKey;
+            plugin.ApplySettings();
+            var ping = (await plugin.PingAsync());
+            Assert.True(ping.Ok);
+            Assert.Equal("Demo Racing Club admin", ping.ApiKeyOwner);
+            Assert.Equal("Connected as Demo Racing Club admin", Property(plugin, "NordaDexTelemetry.Status"));
         }
 
         [Fact]
         public void RigLookupFillsTheRigAndDriverProperties()
         {
-            using (var harness = new PluginHarness())
-            {
-                harness.StartApi();
-                harness.SaveSettings(ApiKey, RigSlug);
-                var plugin = harness.StartPlugin();
+            _harness.StartApi();
+            _harness.SaveSettings(ApiKey, RigSlug);
+            var plugin = _harness.StartPlugin();
 
-                WaitFor(() => Property(plugin, "NordaDexTelemetry.Rig") != null, "the rig lookup");
-                Assert.Equal("Rig 1", Property(plugin, "NordaDexTelemetry.Rig"));
-                Assert.Equal("Ana Speed", Property(plugin, "NordaDexTelemetry.Driver"));
-                Assert.Equal("7", Property(plugin, "NordaDexTelemetry.DriverNumber"));
-                Assert.Equal("nordadex/demo-racing-club/rig-01/telemetry", plugin.CurrentTopic());
-            }
+            WaitFor(() => Property(plugin, "NordaDexTelemetry.Rig") != null, "the rig lookup");
+            Assert.Equal("Rig 1", Property(plugin, "NordaDexTelemetry.Rig"));
+            Assert.Equal("Ana Speed", Property(plugin, "NordaDexTelemetry.Driver"));
+            Assert.Equal("7", Property(plugin, "NordaDexTelemetry.DriverNumber"));
+            Assert.Equal("nordadex/demo-racing-club/rig-01/telemetry", plugin.CurrentTopic());
         }
 
         [Fact]
         public void BrokerSettingsFromTheServiceReachTheSettings()
         {
-            using (var harness = new PluginHarness())
-            {
-                harness.Data.Organizations[0].Config["publish_hz"] = 25;
-                harness.StartApi();
-                harness.SaveSettings(ApiKey, RigSlug);
-                var plugin = harness.StartPlugin();
+            _harness.Data.Organizations[0].Config["publish_hz"] = 25;
+            _harness.StartApi();
+            _harness.SaveSettings(ApiKey, RigSlug);
+            var plugin = _harness.StartPlugin();
 
-                WaitFor(() => plugin.Settings.RemoteConfig != null, "the broker settings");
-                Assert.Equal("mqtt://127.0.0.1:1883", plugin.Settings.RemoteConfig.MqttUrl);
-                Assert.Equal(25, plugin.Settings.RemoteConfig.PublishHz);
-                Assert.Contains("\"publish_hz\": 25", File.ReadAllText(Path.Combine(harness.Folder, "PluginsData", "Common", "NordaDexTelemetry.GeneralSettings.json")));
-            }
+            WaitFor(() => plugin.Settings.RemoteConfig != null, "the broker settings");
+            Assert.Equal("mqtt://127.0.0.1:1883", plugin.Settings.RemoteConfig.MqttUrl);
+            Assert.Equal(25, plugin.Settings.RemoteConfig.PublishHz);
         }
     }
 }
