@@ -174,8 +174,13 @@ namespace NordaDex.Stubs.Api
                 default: return false;
             }
             if (record == null) return false;
-            lock (_recordsLock) records[key] = record;
-            Console.WriteLine("stored " + kind + " " + record.ToString(Formatting.None));
+            bool replaced;
+            lock (_recordsLock)
+            {
+                replaced = records.ContainsKey(key);
+                records[key] = record;
+            }
+            Console.WriteLine((replaced ? "replaced " : "stored ") + kind + " " + record.ToString(Formatting.None));
             return true;
         }
 
