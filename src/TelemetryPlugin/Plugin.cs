@@ -52,7 +52,7 @@ namespace NordaDex.TelemetryPlugin {
                 switch (publisher.CurrentState) {
                     case MqttPublisher.State.Connecting: return "Connecting...";
                     case MqttPublisher.State.Connected:
-                        return $"Connected — {publisher.SentCount} frame(s) sent to {_topic}. {DriverStatus()}";
+                        return $"Connected — {publisher.SentCount} frame(s) sent to {_topic ?? CurrentTopic()}. {DriverStatus()}";
                     default:
                         return string.IsNullOrEmpty(publisher.LastError) ? "Disconnected" : "Disconnected: " + publisher.LastError;
                 }

@@ -90,11 +90,10 @@ namespace NordaDex.TelemetryPlugin.Tests
             using (var broker = new Mosquitto())
             {
                 var plugin = StartLivePlugin(broker, "no-such-rig");
-                Drive(plugin, Frame(0, 50, 100));
 
                 Assert.Null(Property(plugin, "NordaDexTelemetry.Rig"));
-                Assert.Equal("nordadex/demo-racing-club/no-such-rig/telemetry", plugin.CurrentTopic());
-                Assert.EndsWith(". Rig slug \"no-such-rig\" matches no rig in NordaDex admin.", plugin.LiveStatus);
+                Assert.Equal("Connected — 0 frame(s) sent to nordadex/demo-racing-club/no-such-rig/telemetry. "
+                    + "Rig slug \"no-such-rig\" matches no rig in NordaDex admin.", plugin.LiveStatus);
             }
         }
 
