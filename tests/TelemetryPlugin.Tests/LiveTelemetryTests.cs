@@ -1,4 +1,3 @@
-using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -10,13 +9,8 @@ using static NordaDex.TelemetryPlugin.Tests.PluginHarness;
 namespace NordaDex.TelemetryPlugin.Tests
 {
     /// <summary>Live telemetry through the plug-in to a real mosquitto broker.</summary>
-    public class LiveTelemetryTests : IDisposable
+    public class LiveTelemetryTests : PluginTests
     {
-        private readonly PluginHarness _harness = new PluginHarness();
-
-        /// <summary>Run by xunit once the plug-in's pending uploads are done, so none of them finds its folder gone.</summary>
-        public void Dispose() => _harness.Dispose();
-
         private const string Topic = "nordadex/demo-racing-club/rig-01/telemetry";
 
         private NordaDexTelemetry StartLivePlugin(Mosquitto broker, string rigSlug, int publishHz = 10)

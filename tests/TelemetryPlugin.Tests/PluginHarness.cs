@@ -125,4 +125,13 @@ namespace NordaDex.TelemetryPlugin.Tests
             catch (IOException) { } // a late outbox write; the folder is a temporary one
         }
     }
+
+    /// <summary>A test class whose tests each get a harness of their own.</summary>
+    public abstract class PluginTests : IDisposable
+    {
+        protected readonly PluginHarness _harness = new PluginHarness();
+
+        /// <summary>Run by xunit once the plug-in's pending uploads are done, so none of them finds its folder gone.</summary>
+        public void Dispose() => _harness.Dispose();
+    }
 }

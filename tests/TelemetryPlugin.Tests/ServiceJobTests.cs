@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using NordaDex.TelemetryPlugin;
@@ -8,13 +7,8 @@ using static NordaDex.TelemetryPlugin.Tests.PluginHarness;
 namespace NordaDex.TelemetryPlugin.Tests
 {
     /// <summary>The jobs that go through the lap-time service, run through the plug-in.</summary>
-    public class ServiceJobTests : IDisposable
+    public class ServiceJobTests : PluginTests
     {
-        private readonly PluginHarness _harness = new PluginHarness();
-
-        /// <summary>Run by xunit once the plug-in's pending uploads are done, so none of them finds its folder gone.</summary>
-        public void Dispose() => _harness.Dispose();
-
         [Fact]
         public void GameFramesUploadASessionThenALapAndShutdownEndsTheSession()
         {
@@ -80,13 +74,13 @@ namespace NordaDex.TelemetryPlugin.Tests
 
             plugin.Settings.ApiKey = "ndx-unknown";
             plugin.ApplySettings();
-            var refused = (await plugin.PingAsync());
+            var refused = await plugin.PingAsync();
             Assert.False(refused.Ok);
             Assert.StartsWith("HTTP 401 ", refused.ErrorMessage);
 
             plugin.Settings.ApiKey = ApiKey;
             plugin.ApplySettings();
-            var ping = (await plugin.PingAsync());
+            var ping = await plugin.PingAsync();
             Assert.True(ping.Ok);
             Assert.Equal("Demo Racing Club admin", ping.ApiKeyOwner);
             Assert.Equal("Connected as Demo Racing Club admin", Property(plugin, "NordaDexTelemetry.Status"));
