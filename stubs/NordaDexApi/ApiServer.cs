@@ -164,16 +164,16 @@ namespace NordaDex.Stubs.Api
         /// <summary>Kept by SessionId (laps by SessionId and LapNumber): a record sent again replaces its copy.</summary>
         private bool Store(string kind, JObject record)
         {
+            if (record == null) return false;
             Dictionary<string, JObject> records;
-            var key = (string)record?["SessionId"];
+            var key = (string)record["SessionId"];
             switch (kind)
             {
                 case "session": records = _sessions; break;
                 case "session_end": records = _sessionEnds; break;
-                case "lap": records = _laps; key += "#" + (int?)record?["LapNumber"]; break;
+                case "lap": records = _laps; key += "#" + (int?)record["LapNumber"]; break;
                 default: return false;
             }
-            if (record == null) return false;
             bool replaced;
             lock (_recordsLock)
             {
