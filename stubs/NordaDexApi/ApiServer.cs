@@ -46,6 +46,8 @@ namespace NordaDex.Stubs.Api
         public IList<JObject> Sessions => Snapshot(_sessions);
         public IList<JObject> Laps => Snapshot(_laps);
         public IList<JObject> SessionEnds => Snapshot(_sessionEnds);
+        /// <summary>How many records arrived that it already held.</summary>
+        public int Replacements { get; private set; }
 
         public void Start(int port)
         {
@@ -179,6 +181,7 @@ namespace NordaDex.Stubs.Api
             {
                 replaced = records.ContainsKey(key);
                 records[key] = record;
+                if (replaced) Replacements++;
             }
             Console.WriteLine((replaced ? "replaced " : "stored ") + kind + " " + record.ToString(Formatting.None));
             return true;

@@ -28,6 +28,8 @@ namespace NordaDex.TelemetryPlugin.Tests
             Assert.Equal(1, (int)lap["LapNumber"]);
             Assert.Equal(92.345, (double)lap["LapTimeSeconds"]);
             Assert.Equal(2.5, (double)lap["FuelUsedLitres"]);
+            // What went out directly leaves the outbox with it, so no sync sends it again.
+            Assert.False(WaitUntil(() => api.Replacements > 0, 1), "a record sent directly was sent again");
 
             _harness.End(plugin);
             // An end that shutdown cut short waits in the outbox for the next start.

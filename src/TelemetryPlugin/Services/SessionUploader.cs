@@ -45,13 +45,19 @@ namespace NordaDex.TelemetryPlugin.Services
         public Task<Models.PluginConfig> GetPluginConfigAsync() =>
             _client.GetJsonAsync<Models.PluginConfig>("/simhub/config");
 
-        public async Task SyncBufferAsync()
+        /// <summary>
+        /// sentEnvelope is one a handler has just sent directly: it is taken out with the rest but
+        /// not sent again.
+        /// </summary>
+        public async Task SyncBufferAsync(string sentEnvelope = null)
         {
             // Everything is taken out first; anything not sent is appended back.
             var pending = _buffer.DrainAll();
+            pending.Remove(sentEnvelope);
             if (pending.Count == 0)
             {
-                LastStatus = "Nothing to sync";
+                // A handler's own send keeps its status.
+                if (sentEnvelope == null) LastStatus = "Nothing to sync";
                 return;
             }
 
@@ -78,30 +84,33 @@ namespace NordaDex.TelemetryPlugin.Services
         private async void OnSessionStarted(SessionData session)
         {
             // Buffered before sending so a crash or failure mid-send leaves it retained.
-            _buffer.Append(LapBuffer.Wrap("session", session));
+            string envelope = LapBuffer.Wrap("session", session);
+            _buffer.Append(envelope);
             bool sent = await _client.SendSessionAsync(session).ConfigureAwait(false);
             LastStatus = sent ? "Session sent" : "Session buffered";
-            // Only after a successful send is the buffer flushed, including the entry just
-            // appended.
-            if (sent) await SyncBufferAsync().ConfigureAwait(false);
+            // Only after a successful send is the buffer flushed; the entry just appended is
+            // dropped from it, as it has been sent.
+            if (sent) await SyncBufferAsync(envelope).ConfigureAwait(false);
         }
 
         private async void OnLapCompleted(LapData lap)
         {
-            _buffer.Append(LapBuffer.Wrap("lap", lap));
+            string envelope = LapBuffer.Wrap("lap", lap);
+            _buffer.Append(envelope);
             Current.Info($"[NordaDex Telemetry] Lap {lap.LapNumber} captured: {lap.LapTimeSeconds:F3}s");
             bool sent = await _client.SendLapAsync(lap).ConfigureAwait(false);
             LastStatus = sent ? $"Lap {lap.LapNumber} sent" : $"Lap {lap.LapNumber} buffered";
-            if (sent) await SyncBufferAsync().ConfigureAwait(false);
+            if (sent) await SyncBufferAsync(envelope).ConfigureAwait(false);
         }
 
         private async void OnSessionEnded(SessionEndData ev)
         {
-            _buffer.Append(LapBuffer.Wrap("session_end", ev));
+            string envelope = LapBuffer.Wrap("session_end", ev);
+            _buffer.Append(envelope);
             Current.Info($"[NordaDex Telemetry] Session ended ({ev.Reason}) after {ev.CompletedLaps} lap(s)");
             bool sent = await _client.SendSessionEndAsync(ev).ConfigureAwait(false);
             LastStatus = sent ? $"Session ended ({ev.Reason}) — sent" : $"Session ended ({ev.Reason}) — buffered";
-            if (sent) await SyncBufferAsync().ConfigureAwait(false);
+            if (sent) await SyncBufferAsync(envelope).ConfigureAwait(false);
         }
 
         public void Dispose() => _client.Dispose();
