@@ -200,6 +200,30 @@ namespace NordaDex.TelemetryPlugin.Tests
             Assert.Equal("plugin_shutdown", ended[2].Reason);
             Assert.Equal(started[2].SessionId, ended[2].SessionId);
         }
+
+        [Fact]
+        public void ARestartOnTheSameCarAndTrackStartsANewSessionWhoseFirstLapIsReported()
+        {
+            var tracker = new LapTracker();
+            var started = new System.Collections.Generic.List<SessionData>();
+            var ended = new System.Collections.Generic.List<SessionEndData>();
+            var laps = new System.Collections.Generic.List<LapData>();
+            tracker.SessionStarted += started.Add;
+            tracker.SessionEnded += ended.Add;
+            tracker.LapCompleted += laps.Add;
+
+            tracker.Update(PluginHarness.Frame(0, 50, 0));
+            tracker.Update(PluginHarness.Frame(1, 48, 100));
+            tracker.Update(PluginHarness.Frame(2, 46, 100));
+            tracker.Update(PluginHarness.Frame(0, 50, 0));
+            tracker.Update(PluginHarness.Frame(1, 48, 100));
+
+            Assert.Equal(2, Assert.Single(ended).CompletedLaps);
+            Assert.Equal(2, started.Count);
+            Assert.Equal(3, laps.Count);
+            Assert.Equal(1, laps[2].LapNumber);
+            Assert.Equal(started[1].SessionId, laps[2].SessionId);
+        }
     }
 
     public class LapBufferTests

@@ -46,11 +46,11 @@ namespace NordaDex.SimHubPlugin.Services
 
             string key = BuildSessionKey(data);
             // Any change in game, session type, track or car id starts a new session with a fresh
-            // id.
-            if (key != _currentSessionKey)
+            // id, as does a drop in the completed laps: the driver restarted the session.
+            if (key != _currentSessionKey || data.NewData.CompletedLaps < _lastCompletedLaps)
             {
                 // A live session is already running and the driver switched to
-                // another track/car/session: close that one before starting this one.
+                // another track/car/session or restarted it: close that one before starting this one.
                 if (_currentSessionKey != null)
                 {
                     FireSessionEnded("session_change");
