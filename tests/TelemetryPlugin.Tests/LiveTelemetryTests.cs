@@ -102,5 +102,22 @@ namespace NordaDex.TelemetryPlugin.Tests
                 Assert.NotEqual(MqttPublisher.State.Connected, publisher.CurrentState);
             }
         }
+
+        [Fact]
+        public void AnUnreachableBrokerIsRetriedAfterTheBackoffNotAtThePublishRate()
+        {
+            var failures = 0;
+            var endpoint = MqttEndpoint.Parse("mqtt://127.0.0.1:" + NordaDex.Stubs.Api.ApiServer.FreePort());
+            using (var publisher = new MqttPublisher(endpoint, "nordadex-test", msg => Interlocked.Increment(ref failures)))
+            {
+                for (var i = 0; i < 20; i++)
+                {
+                    publisher.Publish("nordadex/org/rig/telemetry", "{}");
+                    Thread.Sleep(50);
+                }
+                // The first attempt fails at once; the next waits out the 2 s backoff.
+                Assert.Equal(1, failures);
+            }
+        }
     }
 }

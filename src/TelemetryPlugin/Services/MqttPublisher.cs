@@ -140,8 +140,10 @@ namespace NordaDex.TelemetryPlugin.Services
                 _state = State.Disconnected;
                 if (_stopping) break;
                 // Waiting on _wake lets Dispose cut the backoff short; a Publish call also wakes
-                // it and triggers an early retry.
-                _wake.WaitOne(backoffMs);
+                // it, and the wait goes on until the backoff has passed.
+                var retryAt = DateTime.UtcNow.AddMilliseconds(backoffMs);
+                int leftMs;
+                while (!_stopping && (leftMs = (int)(retryAt - DateTime.UtcNow).TotalMilliseconds) > 0) _wake.WaitOne(leftMs);
                 backoffMs = Math.Min(backoffMs * 2, MaxBackoffMs);
             }
         }
