@@ -284,15 +284,17 @@ namespace NordaDex.TelemetryPlugin.Services
                 // Clean session: the broker keeps no state between connections.
                 byte flags = 0x02;    // clean session
                 // Username flag 0x80, password flag 0x40; each field is written below only when
-                // its flag is set, keeping order.
-                if (!string.IsNullOrEmpty(_endpoint.Username)) flags |= 0x80;
-                if (!string.IsNullOrEmpty(_endpoint.Password)) flags |= 0x40;
+                // its flag is set, keeping order. MQTT 3.1.1 allows no password without a username.
+                bool hasUsername = !string.IsNullOrEmpty(_endpoint.Username);
+                bool hasPassword = hasUsername && !string.IsNullOrEmpty(_endpoint.Password);
+                if (hasUsername) flags |= 0x80;
+                if (hasPassword) flags |= 0x40;
                 body.WriteByte(flags);
                 body.WriteByte(0x00); // keep-alive MSB (0)
                 body.WriteByte((byte)KeepAliveSeconds);
                 WriteString(body, _clientId);
-                if (!string.IsNullOrEmpty(_endpoint.Username)) WriteString(body, _endpoint.Username);
-                if (!string.IsNullOrEmpty(_endpoint.Password)) WriteString(body, _endpoint.Password);
+                if (hasUsername) WriteString(body, _endpoint.Username);
+                if (hasPassword) WriteString(body, _endpoint.Password);
                 return body.ToArray();
             }
         }
